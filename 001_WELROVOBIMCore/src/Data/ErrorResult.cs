@@ -17,14 +17,14 @@ namespace WELROVO.BIM.Core.Data
         public ErrorResult(
             ErrorType errorType,
             int? connectionCount = null,
-            string messageOverride = null)
+            string errorMessage = null)
         {
             this.ErrorType = errorType;
             this.ConnectionCount = connectionCount;
             this.ErrorDisplayName = GetDisplayName(errorType);
-            // A non-null override replaces the default text entirely, even when a connection count
-            // is given.
-            this.ErrorMessage = messageOverride ?? GetDefaultMessage(errorType, connectionCount);
+            // A non-null error message replaces the default text entirely, even when a connection
+            // count is given.
+            this.ErrorMessage = errorMessage ?? GetDefaultMessage(errorType, connectionCount);
         }
 
         /// <summary>

@@ -20,5 +20,11 @@ public enum ObneTixStatusEnum
     Unverified,
     [Display( Name = "Unpredicted" )]
     [EnumMember( Value = "Unpredicted" )]
-    Unpredicted
+    Unpredicted,
+    [Display( Name = "New" )]
+    [EnumMember( Value = "New" )]
+    New,
+    [Display( Name = "Source" )]
+    [EnumMember( Value = "Source" )]
+    Source
 }

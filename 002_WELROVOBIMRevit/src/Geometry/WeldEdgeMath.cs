@@ -91,7 +91,7 @@ public static class WeldEdgeMath
         // The connected (cut) beam projects onto plan as a line.
         var beamPlanPoint = new Vec3(input.BeamStartPoint.X, input.BeamStartPoint.Y, 0);
         // A vertical beam direction has no plan component and cannot be normalised meaningfully.
-        var beamPlanDirection = new Vec3(input.BeamDirection.X, input.BeamDirection.Y, 0).Normalized();
+        var beamPlanDirection = new Vec3(input.BeamDirection.X, input.BeamDirection.Y, 0).Normalize();
 
         // 1) The edge whose plan-segment is nearest the cut beam facing the cut.
         var distances = new double[planEdges.Count];
