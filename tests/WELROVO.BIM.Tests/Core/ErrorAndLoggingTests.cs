@@ -1,4 +1,7 @@
 using Serilog;
+using Serilog.Core;
+using Serilog.Events;
+using Serilog.Formatting;
 using Serilog.Formatting.Display;
 using WELROVO.BIM.Core;
 using WELROVO.BIM.Core.Data;
@@ -29,9 +32,8 @@ public class ErrorAndLoggingTests
     {
         var engine = new MaskingEngine(Path.Combine(AppContext.BaseDirectory, "masking.config"));
         var output = new StringWriter();
-        var logger = new LoggerConfiguration()
-            .WriteTo.TextWriter(new MaskingTextFormatter(new MessageTemplateTextFormatter("{Message:lj}{NewLine}{Exception}"), engine), output)
-            .CreateLogger();
+        var sink = new FormattingSink(new MaskingTextFormatter(new MessageTemplateTextFormatter("{Message:lj}{NewLine}{Exception}"), engine), output);
+        var logger = new LoggerConfiguration().WriteTo.Sink(sink).CreateLogger();
 
         logger.Error(new InvalidOperationException("auth Bearer eyJhbGciOi.abc-def_1 refused"), "Signed in as {User}", "Jane.Doe@Example.com");
 
@@ -53,5 +55,10 @@ public class ErrorAndLoggingTests
         File.WriteAllText(path, config);
 
         Assert.Equal(expected, new MaskingEngine(path).Mask("a secret"));
+    }
+
+    private sealed class FormattingSink(ITextFormatter formatter, TextWriter output) : ILogEventSink
+    {
+        public void Emit(LogEvent logEvent) => formatter.Format(logEvent, output);
     }
 }
