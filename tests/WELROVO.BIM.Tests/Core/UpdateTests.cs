@@ -1,4 +1,6 @@
 using System.Net;
+using WELROVO.BIM.Core.Api;
+using WELROVO.BIM.Core.UI.ViewModels;
 using WELROVO.BIM.Core.Utility;
 using Xunit;
 
@@ -46,6 +48,23 @@ public class UpdateTests
         File.Delete(target);
         await Assert.ThrowsAsync<HttpRequestException>(() => UpdateDownloader.DownloadAsync(server.Url + "missing", target, new SyncProgress(new())));
         Assert.False(File.Exists(target));
+    }
+
+    [Fact]
+    public async Task Update_dialog_downloads_then_reports_where_the_installer_is_when_it_cannot_be_scheduled()
+    {
+        using var server = new FileServer(new byte[] { 1, 2, 3 });
+        var latest = new Version(99, 0, 0, Random.Shared.Next(1, 100_000));
+        var viewModel = new UpdateViewModel(PluginHost.Revit, new Version(1, 0), latest, server.Url + "sized");
+
+        await viewModel.DownloadCommand.ExecuteAsync(null);
+
+        // Linux has no powershell.exe to run the installer after Revit exits.
+        Assert.Equal(UpdateState.Failed, viewModel.State);
+        Assert.Equal($"Installer saved to {viewModel.InstallerPath}. Run it after closing Revit.", viewModel.ErrorMessage);
+        Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(viewModel.InstallerPath));
+        Assert.True(viewModel.DownloadCommand.CanExecute(null));
+        Directory.Delete(Path.GetDirectoryName(viewModel.InstallerPath)!, recursive: true);
     }
 
     private sealed class SyncProgress(List<double?> values) : IProgress<double?>
