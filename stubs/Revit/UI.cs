@@ -263,39 +263,29 @@ namespace Autodesk.Revit.UI
         Result OnShutdown(UIControlledApplication application);
     }
 
-    /// <summary>What an add-in gets at start: ribbon tabs and panels.</summary>
+    /// <summary>What an add-in gets at start: panels on the ribbon's Add-Ins tab.</summary>
     public class UIControlledApplication
     {
+        private const string AddInsTab = "Add-Ins";
+
         private readonly List<RibbonPanel> _panels = new();
-        private readonly List<string> _tabs = new();
 
         /// <summary>Stand-in: Revit starting add-ins in this session.</summary>
         public UIControlledApplication(UIApplication uiApplication) => UiApplication = uiApplication;
 
         internal UIApplication UiApplication { get; }
 
-        public void CreateRibbonTab(string tabName)
+        public RibbonPanel CreateRibbonPanel(string panelName)
         {
-            if (_tabs.Contains(tabName))
-                throw new Autodesk.Revit.Exceptions.ArgumentException($"Tab '{tabName}' exists.");
+            if (_panels.Any(panel => panel.Name == panelName))
+                throw new Autodesk.Revit.Exceptions.ArgumentException($"Panel '{panelName}' exists.");
 
-            _tabs.Add(tabName);
-        }
-
-        /// <summary>A panel on the Add-Ins tab.</summary>
-        public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
-
-        public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
-        {
-            if (tabName != "Add-Ins" && !_tabs.Contains(tabName))
-                throw new Autodesk.Revit.Exceptions.ArgumentException($"Tab '{tabName}' does not exist.");
-
-            var panel = new RibbonPanel(this, tabName, panelName);
+            var panel = new RibbonPanel(this, panelName);
             _panels.Add(panel);
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels(string tabName) => _panels.Where(panel => panel.TabName == tabName).ToList();
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => tabName == AddInsTab ? _panels.ToList() : new List<RibbonPanel>();
     }
 
     public class RibbonPanel
@@ -303,16 +293,13 @@ namespace Autodesk.Revit.UI
         private readonly UIControlledApplication _application;
         private readonly List<RibbonItem> _items = new();
 
-        internal RibbonPanel(UIControlledApplication application, string tabName, string name)
+        internal RibbonPanel(UIControlledApplication application, string name)
         {
             _application = application;
-            TabName = tabName;
             Name = name;
         }
 
         public string Name { get; }
-
-        internal string TabName { get; }
 
         public RibbonItem AddItem(RibbonItemData itemData)
         {
