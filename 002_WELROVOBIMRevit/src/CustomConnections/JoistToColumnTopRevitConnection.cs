@@ -710,7 +710,7 @@ public static class JoistToColumnTopRevitConnection
     private static double ReadDoubleMm(Dictionary<string, JsonValue> p, string key, double defaultMm) =>
         ReadDouble(p, key, defaultMm);
 
-    private static double ReadDouble(Dictionary<string, JsonValue> p, string key, double defaultValue)
+    internal static double ReadDouble(Dictionary<string, JsonValue> p, string key, double defaultValue)
     {
         // A missing key or a JSON null returns the default; a value of the wrong type logs a
         // warning and also falls back, so bad input never aborts the build.
@@ -748,7 +748,7 @@ public static class JoistToColumnTopRevitConnection
         }
     }
 
-    private static bool ReadBool(Dictionary<string, JsonValue> p, string key, bool defaultValue)
+    internal static bool ReadBool(Dictionary<string, JsonValue> p, string key, bool defaultValue)
     {
         if (!p.TryGetValue(key, out var jv) || jv?.Value is null)
         {
@@ -788,6 +788,6 @@ public static class JoistToColumnTopRevitConnection
     /// <summary>
     /// Revit stores lengths in feet internally; 1 ft converts to 304.8 mm.
     /// </summary>
-    private static double InternalToMm(double internalUnits) =>
+    internal static double InternalToMm(double internalUnits) =>
         UnitUtils.ConvertFromInternalUnits(internalUnits, UnitTypeId.Millimeters);
 }

@@ -175,7 +175,7 @@ public class SiteWeldedTubeConnectionBuilder(Document document)
             ProfileRotation = Math.Atan2(hand.Y, hand.X),
             SectionWidth = ReadSectionMm(column, BuiltInParameter.STRUCTURAL_SECTION_COMMON_WIDTH),
             SectionHeight = ReadSectionMm(column, BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT),
-            OuterCornerRadius = column.Symbol?.GetStructuralSection() is StructuralSectionRectangularHSS hss ? InternalToMm(hss.OuterFillet) : 0d,
+            OuterCornerRadius = column.Symbol?.GetStructuralSection() is StructuralSectionRectangularHSS hss ? JoistToColumnTopRevitConnection.InternalToMm(hss.OuterFillet) : 0d,
             BeamStartPoint = ToVec3Mm(memberStart),
             BeamDirection = ToVec3(memberDirection),
             CutPlanePoint = ToVec3Mm(top),
@@ -192,8 +192,8 @@ public class SiteWeldedTubeConnectionBuilder(Document document)
         return WeldEdgeMath.ComputeWeldEdges(input)
             .Select(edge => new WeldSpec(
                 edge,
-                ReadBool(parameters, BctConnectionDetector.WeldToggleParameterNames[edge.WeldNumber - 1], true),
-                ReadDouble(parameters, BctConnection.WeldSizeParameterNames[edge.WeldNumber - 1], DefaultWeldSizeMm)))
+                JoistToColumnTopRevitConnection.ReadBool(parameters, BctConnectionDetector.WeldToggleParameterNames[edge.WeldNumber - 1], true),
+                JoistToColumnTopRevitConnection.ReadDouble(parameters, BctConnection.WeldSizeParameterNames[edge.WeldNumber - 1], DefaultWeldSizeMm)))
             .ToList();
     }
 
@@ -222,50 +222,10 @@ public class SiteWeldedTubeConnectionBuilder(Document document)
     private static double ReadSectionMm(FamilyInstance column, BuiltInParameter parameter)
     {
         var value = column.Symbol?.get_Parameter(parameter);
-        return value is null ? 0d : InternalToMm(value.AsDouble());
-    }
-
-    private static bool ReadBool(Dictionary<string, JsonValue> p, string key, bool defaultValue)
-    {
-        if (!p.TryGetValue(key, out var jv) || jv?.Value is null)
-        {
-            return defaultValue;
-        }
-
-        try
-        {
-            return jv.Value.ToObject<bool>();
-        }
-        catch (Exception ex)
-        {
-            Log.Warning("BCT: failed to read bool for {Key}: {Message}. Using default {Default}.", key, ex.Message, defaultValue);
-            return defaultValue;
-        }
-    }
-
-    private static double ReadDouble(Dictionary<string, JsonValue> p, string key, double defaultValue)
-    {
-        if (!p.TryGetValue(key, out var jv) || jv?.Value is null)
-        {
-            return defaultValue;
-        }
-
-        try
-        {
-            return jv.Value.ToObject<double>();
-        }
-        catch (Exception ex)
-        {
-            Log.Warning("BCT: failed to read double for {Key}: {Message}. Using default {Default}.", key, ex.Message, defaultValue);
-            return defaultValue;
-        }
+        return value is null ? 0d : JoistToColumnTopRevitConnection.InternalToMm(value.AsDouble());
     }
 
     private static Vec3 ToVec3(XYZ vector) => new(vector.X, vector.Y, vector.Z);
 
-    private static Vec3 ToVec3Mm(XYZ point) => new(InternalToMm(point.X), InternalToMm(point.Y), InternalToMm(point.Z));
-
-    /// <summary>Revit stores lengths in feet internally; 1 ft converts to 304.8 mm.</summary>
-    private static double InternalToMm(double internalUnits) =>
-        UnitUtils.ConvertFromInternalUnits(internalUnits, UnitTypeId.Millimeters);
+    private static Vec3 ToVec3Mm(XYZ point) => new(JoistToColumnTopRevitConnection.InternalToMm(point.X), JoistToColumnTopRevitConnection.InternalToMm(point.Y), JoistToColumnTopRevitConnection.InternalToMm(point.Z));
 }
