@@ -60,7 +60,7 @@ public class RevitBimService : IBimService
 
     public ConnectionStatistics GetConnectionStatistics(string json)
     {
-        var dataSet = ReadDataSet(json);
+        var dataSet = ReadDataSet(DataUtility.GetJsonString(json));
         if (dataSet == null) return ConnectionStatistics.Empty;
 
         var connections = dataSet.Connections.Values.ToList();
@@ -79,7 +79,7 @@ public class RevitBimService : IBimService
 
     public async Task<bool> ValidateJson(string json, IProgress<(int Current, int Total, int Percentage, string Operation)> progress)
     {
-        var dataSet = ReadDataSet(json);
+        var dataSet = ReadDataSet(DataUtility.GetJsonString(json));
         if (dataSet?.CxDefinitions == null)
         {
             OnError?.Invoke(new ErrorResult(ErrorType.InvalidConnections));
@@ -119,14 +119,15 @@ public class RevitBimService : IBimService
 
     public async Task<int> RemoveAppliedConnections(string json, IProgress<(int Current, int Total, int Percentage, string Operation)> progress)
     {
-        var total = ReadDataSet(json)?.Connections.Count ?? 0;
-        ReportProgressTo(progress, total, "Removing");
-        return await _connectionHandler.RemoveConnections(DataUtility.GetJsonString(json));
+        var clean = DataUtility.GetJsonString(json);
+        ReportProgressTo(progress, ReadDataSet(clean)?.Connections.Count ?? 0, "Removing");
+        return await _connectionHandler.RemoveConnections(clean);
     }
 
     public async Task<bool> Import(string json, IProgress<(int Current, int Total, int Percentage, string Operation)> progress)
     {
-        var dataSet = ReadDataSet(json);
+        var clean = DataUtility.GetJsonString(json);
+        var dataSet = ReadDataSet(clean);
         if (dataSet == null)
         {
             OnError?.Invoke(new ErrorResult(ErrorType.InvalidConnections));
@@ -139,7 +140,7 @@ public class RevitBimService : IBimService
 
         try
         {
-            await _connectionHandler.CreateConnections(DataUtility.GetJsonString(json));
+            await _connectionHandler.CreateConnections(clean);
         }
         catch (Exception ex)
         {
@@ -217,13 +218,12 @@ public class RevitBimService : IBimService
     }
 
     /// <summary>
-    /// Sanitises and reads connection data; null when it cannot be read.
+    /// Reads sanitised connection data (DataUtility.GetJsonString); null when it cannot be read.
     /// </summary>
-    private static ConnectionDataSet? ReadDataSet(string json)
+    private static ConnectionDataSet? ReadDataSet(string? clean)
     {
         try
         {
-            var clean = DataUtility.GetJsonString(json);
             return string.IsNullOrEmpty(clean) ? null : JsonUtility.Deserialize<ConnectionDataSet>(clean);
         }
         catch (Exception ex)
