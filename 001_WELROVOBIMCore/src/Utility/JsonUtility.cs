@@ -143,7 +143,7 @@ public static class JsonUtility
                 Type t when t == typeof(string) => "string",
                 Type t when t == typeof(double) => "double",
                 Type t when t == typeof(bool) => "boolean",
-                _ => type!.Name.ToLower(System.Globalization.CultureInfo.CurrentCulture)
+                _ => type!.Name.ToLowerInvariant()
             };
         }
     }

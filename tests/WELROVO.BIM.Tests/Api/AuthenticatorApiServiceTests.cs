@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using WELROVO.BIM.Core.Api;
+using WELROVO.BIM.Core.Utility;
 using WELROVO.BIM.Tests.Support;
 using Xunit;
 
@@ -34,5 +37,17 @@ public class AuthenticatorApiServiceTests
         await AuthenticatorApiService.SignOutAsync();
 
         Assert.Null(await authenticator.GetTokenSilentlyAsync());
+    }
+
+    [Fact]
+    public async Task A_browser_connection_that_sends_nothing_ends_at_the_two_minute_timeout()
+    {
+        using var webUi = LocalhostWebUi.Reserve();
+        // The page the browser opens answers without a redirect: only the silent connection reaches the listener.
+        var browserStep = webUi.AcquireAuthorizationCodeAsync(new Uri(ServiceFixture.BaseUrl + "health"), new Uri($"http://localhost:{webUi.Port}/"), CancellationToken.None);
+        using var preconnect = new TcpClient();
+        await preconnect.ConnectAsync(IPAddress.Loopback, webUi.Port);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => browserStep.WaitAsync(TimeSpan.FromMinutes(3)));
     }
 }

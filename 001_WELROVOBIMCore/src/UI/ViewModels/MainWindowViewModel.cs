@@ -441,6 +441,7 @@ namespace WELROVO.BIM.Core.UI.ViewModels
             }
             catch (Exception)
             {
+                OnError?.Invoke(new ErrorResult(ErrorType.ProjectsFetchFailed));
             }
             finally
             {
@@ -682,7 +683,9 @@ namespace WELROVO.BIM.Core.UI.ViewModels
             }
 
             // Export progress reaches ExportProgress through this event. The Progress instance
-            // passed to ExportIfc has no handler.
+            // passed to ExportIfc has no handler. Removing first keeps one subscription when an
+            // earlier attempt returned before its own removal.
+            this._bimService.PercentageComplete -= OnPercentageCompleteChanged;
             this._bimService.PercentageComplete += OnPercentageCompleteChanged;
             var projectGuid = string.Empty;
             TransitionCreate(CreateProjectState.Working);
@@ -773,7 +776,8 @@ namespace WELROVO.BIM.Core.UI.ViewModels
             ExportMessage = "Validating your model...";
 
             // OpenProjectInWeb builds its link from this value.
-            CreatedProjectGuid = createProjectResult.Data.ProjectGuid;
+            projectGuid = createProjectResult.Data.ProjectGuid;
+            CreatedProjectGuid = projectGuid;
             ProjectCreatedDate = DateTime.Now.ToString("d MMM yyyy");
 
             TransitionCreate(CreateProjectState.Created);
