@@ -350,16 +350,24 @@ public static class JoistToColumnTopRevitConnection
             return false;
         }
 
-        if (column.Location is not LocationCurve location)
+        XYZ top;
+        if (column.Location is LocationPoint point && column.get_BoundingBox(null) is { } extents)
+        {
+            // A vertical column placed at a point stands up to the top of its extents.
+            top = new XYZ(point.Point.X, point.Point.Y, extents.Max.Z);
+        }
+        else if (column.Location is LocationCurve location)
+        {
+            var p1 = location.Curve.GetEndPoint(0);
+            var p2 = location.Curve.GetEndPoint(1);
+            // The higher curve end is the column top regardless of how the column was drawn; equal Z
+            // picks the start point.
+            top = p1.Z >= p2.Z ? p1 : p2;
+        }
+        else
         {
             return false;
         }
-
-        var p1 = location.Curve.GetEndPoint(0);
-        var p2 = location.Curve.GetEndPoint(1);
-        // The higher curve end is the column top regardless of how the column was drawn; equal Z
-        // picks the start point.
-        var top = p1.Z >= p2.Z ? p1 : p2;
 
         var section = TryGetStructuralSection(fi);
         var (width, depth) = ReadSectionDimensionsMm(fi, section);

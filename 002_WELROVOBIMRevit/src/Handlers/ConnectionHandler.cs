@@ -54,13 +54,13 @@ public class ConnectionHandler {
             if (steelElements.Count == 0)
                 return false;
 
-            // Each connection is read as having at least two connected ids; index 0 and 1 are
-            // taken below.
+            // A connection on one member, such as a base plate, joins no pair and is passed over;
+            // index 0 and 1 are taken below.
             var steelConnectionHandlers = steelElements.Select(x => ((StructuralConnectionHandler)x).GetConnectedElementIds()).ToList();
 
             var revitConnectedMembersGuids = new List<string>();
 
-            foreach (var steelConnection in steelConnectionHandlers)
+            foreach (var steelConnection in steelConnectionHandlers.Where(ids => ids.Count >= 2))
             {
                 var connectedMemberGuid1 = GuidHelper.UncompressGuid(document?.GetElement(steelConnection[0])?.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString());
                 var connectedMemberGuid2 = GuidHelper.UncompressGuid(document?.GetElement(steelConnection[1])?.get_Parameter(BuiltInParameter.IFC_GUID)?.AsString());

@@ -40,12 +40,12 @@ public class ExportHandler {
 
                 // Subscribe to FileExported event to mark completion
                 var exporting = true;
-                // Subscribed on every call and never removed, so handlers accumulate across
-                // exports.
-                application.Application.FileExported += (s, arags) => {
+                // Removed again once Export returns, so handlers do not accumulate across exports.
+                EventHandler<Autodesk.Revit.DB.Events.FileExportedEventArgs> onFileExported = (s, arags) => {
                     exporting = false;
                     ExportProgress?.Invoke(100);
                 };
+                application.Application.FileExported += onFileExported;
 
                 // A transaction is open because a temp view is created, GUIDs are assigned and the
                 // view is deleted.
@@ -108,7 +108,7 @@ public class ExportHandler {
                 var cts = new CancellationTokenSource();
                 var mainWindow = application.MainWindowHandle;
                 // Polls the status bar every 250 ms while Export blocks this thread; cancelled
-                // right after Export returns.
+                // right after Export returns or throws.
                 _ = Task.Run(async () => {
                     while (!cts.Token.IsCancellationRequested) {
                         string statusText = StatusBarReader.Read(mainWindow);
@@ -117,9 +117,12 @@ public class ExportHandler {
                     }
                 }, cts.Token);
 
-                result = doc.Export(Path.GetDirectoryName(ifcFilePath), Path.GetFileName(ifcFilePath), IFCExportOptions);
-
-                cts.Cancel();
+                try {
+                    result = doc.Export(Path.GetDirectoryName(ifcFilePath), Path.GetFileName(ifcFilePath), IFCExportOptions);
+                } finally {
+                    cts.Cancel();
+                    application.Application.FileExported -= onFileExported;
+                }
 
                 // Read back IfcGuids from the written file and apply to Revit elements
                 if (result) {
@@ -141,6 +144,8 @@ public class ExportHandler {
             catch(Exception ex)
             {
                 Console.WriteLine(ex.StackTrace);
+                // The transaction rolls back on dispose, so nothing the export did is kept.
+                result = false;
             }
 
             return result;

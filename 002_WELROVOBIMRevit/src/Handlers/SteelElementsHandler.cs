@@ -33,6 +33,8 @@ public class SteelElementsHandler {
             }
             catch (Exception ex) {
                 Console.WriteLine(ex.StackTrace);
+                // Members that could not be checked count as not found.
+                FoundNoElements?.Invoke(true);
             }
             return true;
         });

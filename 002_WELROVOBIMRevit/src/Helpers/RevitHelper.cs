@@ -12,14 +12,14 @@ public static class RevitHelper
     private static ILogger Log => LogProvider.GetLogger(typeof(RevitHelper));
     public static Dictionary<string, ElementId?> GetFrameElements(Document document)
     {
-        // ToDictionary throws if two framing elements carry the same "Guid" value, or if that
-        // value is null.
-        Dictionary<string, ElementId?> framingDictionary = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType().ToDictionary(element=> element.get_Parameter(SharedParameterHelper.GetParameterGuidByName("Guid")).AsString(), element => element.Id);
+        // Elements with no "Guid" value are left out; of two framing elements with the same value
+        // the first is kept.
+        Dictionary<string, ElementId?> framingDictionary = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_StructuralFraming).WhereElementIsNotElementType().GroupBy(element=> element.get_Parameter(SharedParameterHelper.GetParameterGuidByName("Guid"))?.AsString()).Where(group => !string.IsNullOrEmpty(group.Key)).ToDictionary(group => group.Key!, group => (ElementId?)group.First().Id);
 
-        Dictionary<string, ElementId?> pilesDictionary = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_StructuralFoundation).WhereElementIsNotElementType().ToDictionary(element => element.get_Parameter(SharedParameterHelper.GetParameterGuidByName("Guid")).AsString(), element => element.Id);
-        // Framing and foundation keys share one key space; a shared "Guid" value present in both
-        // sets makes this ToDictionary throw on the duplicate key.
-        return framingDictionary.Concat(pilesDictionary).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+        Dictionary<string, ElementId?> pilesDictionary = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_StructuralFoundation).WhereElementIsNotElementType().GroupBy(element => element.get_Parameter(SharedParameterHelper.GetParameterGuidByName("Guid"))?.AsString()).Where(group => !string.IsNullOrEmpty(group.Key)).ToDictionary(group => group.Key!, group => (ElementId?)group.First().Id);
+        // Framing and foundation keys share one key space; a "Guid" value present in both sets
+        // keeps the framing element.
+        return framingDictionary.Concat(pilesDictionary).DistinctBy(kvp => kvp.Key).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
     }
     public static (string startElemGuid, string endElemGuid) GetConnectedElements(Document doc, StructuralConnectionHandler? connection)
     {
@@ -102,8 +102,7 @@ public static class RevitHelper
         }
 
         using Autodesk.Revit.DB.Line line = Autodesk.Revit.DB.Line.CreateBound(start, end);
-        // The instance is always placed as StructuralType.Beam, whatever the type argument holds.
-        FamilyInstance familyInstance = doc.Create.NewFamilyInstance(line, symbol, level, StructuralType.Beam);
+        FamilyInstance familyInstance = doc.Create.NewFamilyInstance(line, symbol, level, type);
         return familyInstance;
     }
 

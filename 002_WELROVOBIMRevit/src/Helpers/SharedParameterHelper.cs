@@ -20,7 +20,7 @@ public static class SharedParameterHelper
         {
             // Callers that handle a missing name catch this exception type, so keep it the same in
             // both lookups.
-            throw new ArgumentNullException($"Parameter guid not found for name: {name}");
+            throw new ArgumentNullException(nameof(name), $"Parameter guid not found for name: {name}");
         }
 
         return result.Guid;
@@ -36,7 +36,7 @@ public static class SharedParameterHelper
         // resolves there too.
         if (!ParameterGuidCache.TryGetValue(name, out var result))
         {
-            throw new ArgumentNullException($"Parameter guid not found for name: {name}");
+            throw new ArgumentNullException(nameof(name), $"Parameter guid not found for name: {name}");
         }
 
         return result.Type;

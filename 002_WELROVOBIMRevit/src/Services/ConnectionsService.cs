@@ -89,7 +89,7 @@ public class ConnectionsService(Document doc)
         var statusGuid = SharedParameterHelper.GetParameterGuidByName("ObneTix_Status");
         var framingGuid = SharedParameterHelper.GetParameterGuidByName("ObneTix_FramingCondition");
 
-        if (SharedParameterElement.Lookup(document, statusGuid) != null ||
+        if (SharedParameterElement.Lookup(document, statusGuid) != null &&
             SharedParameterElement.Lookup(document, framingGuid) != null)
         {
             return;
@@ -210,7 +210,9 @@ public class ConnectionsService(Document doc)
 
                 structuralConnection.get_Parameter(SharedParameterHelper.GetParameterGuidByName("ObneTix_Status"))?.Set(connectionStatus);
 
-                cxPredictionsDataSet.CxDefinitions.TryGetValue(connectionData.CxDefinitionIdHash, out DefinitionEntry? definitionEntry);
+                DefinitionEntry? definitionEntry = null;
+                if (connectionData.CxDefinitionIdHash != null)
+                    cxPredictionsDataSet.CxDefinitions.TryGetValue(connectionData.CxDefinitionIdHash, out definitionEntry);
                 var framingCondition = "TBD";
                 if (definitionEntry != null )
                 {
@@ -592,7 +594,7 @@ public class ConnectionsService(Document doc)
             Log.Information($"Steel connections creation completed. Created: {structuralConnections.Count}, Failed: {cxPredictionsDataSet.Connections.Count - structuralConnections.Count}");
 
             Log.Information("Regenerating model.");
-            regenerationstopwatch.Start();
+            regenerationstopwatch.Restart();
 
             // Regenerate the Model
             transaction.Start();
@@ -759,9 +761,9 @@ public class ConnectionsService(Document doc)
                                     string? weldTypeName = attr.AdditionalParameters.WeldType;
                                     UpdateWeldTypeParameter(_revitDocument, structuralConnection, weldTypeName);
                                 }
-                                currProgress++;
-                                CurrentConnectionNumber?.Invoke(currProgress);
                             }
+                            currProgress++;
+                            CurrentConnectionNumber?.Invoke(currProgress);
                         }
                     }
 
@@ -886,7 +888,7 @@ public class ConnectionsService(Document doc)
             structuralConnection.get_Parameter(Guid.Parse("0103af50-9cb0-49db-a442-916fcb0ac586")).Set(uncompressedSecondaryGuid);     //IFrame_Secondary GUID
             structuralConnection.get_Parameter(Guid.Parse("c4b97e7a-64c1-4206-abe3-3a28e8628d13")).Set(secondaryMemberRevitGuid);      //RevitFrame_Secondary GUID
             structuralConnection.get_Parameter(Guid.Parse("2835a09d-97de-415e-93f3-c80fda03d908")).Set(primaryMemberRevitGuid);        //RevitFrame_Primary GUID
-            structuralConnection.get_Parameter(Guid.Parse("1c2628c8-8901-4b02-b6e2-bf56eab9af9d")).Set(compressedSecondaryGuid);       //IFrame_Primary GUID
+            structuralConnection.get_Parameter(Guid.Parse("1c2628c8-8901-4b02-b6e2-bf56eab9af9d")).Set(_revitDocument.GetElement(structuralConnection.GetConnectedElementIds()[0]).get_Parameter(BuiltInParameter.IFC_GUID)?.AsString());       //IFrame_Primary GUID
         }
         catch (Autodesk.Revit.Exceptions.InvalidObjectException ex)
         {

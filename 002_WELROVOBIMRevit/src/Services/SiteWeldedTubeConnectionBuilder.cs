@@ -147,7 +147,10 @@ public class SiteWeldedTubeConnectionBuilder(Document document)
     /// </summary>
     internal static TubeCutInput BuildTubeCutInput(FamilyInstance column, FamilyInstance member)
     {
-        var columnCurve = ((LocationCurve)column.Location!).Curve;
+        // A vertical column placed at a point runs from that point up to the top of its extents.
+        var columnCurve = column.Location is LocationPoint point
+            ? Line.CreateBound(point.Point, new XYZ(point.Point.X, point.Point.Y, column.get_BoundingBox(null)!.Max.Z))
+            : ((LocationCurve)column.Location!).Curve;
         var memberCurve = ((LocationCurve)member.Location!).Curve;
 
         var bottom = columnCurve.GetEndPoint(0);
@@ -215,7 +218,8 @@ public class SiteWeldedTubeConnectionBuilder(Document document)
 
     private static bool IsVertical(FamilyInstance element)
     {
-        return element.Location is LocationCurve location &&
+        return element.Location is LocationPoint ||
+               element.Location is LocationCurve location &&
                RevitHelper.IsVertical(location.Curve.GetEndPoint(0), location.Curve.GetEndPoint(1));
     }
 

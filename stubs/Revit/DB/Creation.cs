@@ -16,7 +16,7 @@ public class Document
         if (!symbol.IsActive)
             throw new Autodesk.Revit.Exceptions.ArgumentException($"Family type '{symbol.Name}' is not active.");
 
-        return _document.AddNew(new FamilyInstance(_document, symbol, curve));
+        return _document.AddNew(new FamilyInstance(_document, symbol, curve) { StructuralType = structuralType });
     }
 }
 

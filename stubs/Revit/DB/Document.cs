@@ -111,6 +111,14 @@ public partial class Document
         return instance;
     }
 
+    /// <summary>Stand-in builder: a family instance placed at a point, as Revit places a vertical column, with its geometry.</summary>
+    public FamilyInstance AddFamilyInstance(FamilySymbol symbol, XYZ point, params GeometryObject[] geometry)
+    {
+        var instance = AddFamilyInstance(symbol, point, point + XYZ.BasisZ, geometry);
+        instance.Location = new LocationPoint(point);
+        return instance;
+    }
+
     internal T Add<T>(T element) where T : Element
     {
         element.Id = new ElementId(_nextId++);

@@ -180,6 +180,23 @@ public class Element
 
     public GeometryElement? get_Geometry(Options options) => Geometry.Count == 0 ? null : new GeometryElement(Geometry);
 
+    /// <summary>The box around the element's solids in model coordinates (the view is not looked at); null without geometry.</summary>
+    public BoundingBoxXYZ? get_BoundingBox(View? view)
+    {
+        var corners = Corners(Geometry).ToList();
+        return corners.Count == 0
+            ? null
+            : new BoundingBoxXYZ(new XYZ(corners.Min(c => c.X), corners.Min(c => c.Y), corners.Min(c => c.Z)),
+                new XYZ(corners.Max(c => c.X), corners.Max(c => c.Y), corners.Max(c => c.Z)));
+    }
+
+    private static IEnumerable<XYZ> Corners(IEnumerable<GeometryObject> geometry) => geometry.SelectMany(item => item switch
+    {
+        Solid solid => solid.Faces.Cast<PlanarFace>().SelectMany(face => face.Corners),
+        GeometryInstance instance => Corners(instance.GetInstanceGeometry()),
+        _ => Enumerable.Empty<XYZ>(),
+    });
+
     /// <summary>Stand-in builder: adds or replaces a built-in parameter holding a string, int or double.</summary>
     public Parameter AddParameter(BuiltInParameter parameterId, object value) =>
         _parameters[parameterId] = new Parameter(this, Parameter.StorageOf(value), value);
@@ -205,6 +222,27 @@ public class LocationCurve : Location
     internal LocationCurve(Curve curve) => Curve = curve;
 
     public Curve Curve { get; }
+}
+
+/// <summary>Where an element placed at a point stands, such as a vertical column at its base.</summary>
+public class LocationPoint : Location
+{
+    internal LocationPoint(XYZ point) => Point = point;
+
+    public XYZ Point { get; }
+}
+
+public class BoundingBoxXYZ
+{
+    internal BoundingBoxXYZ(XYZ min, XYZ max)
+    {
+        Min = min;
+        Max = max;
+    }
+
+    public XYZ Min { get; }
+
+    public XYZ Max { get; }
 }
 
 public class Level : Element
@@ -275,6 +313,8 @@ public class FamilyInstance : Element
     }
 
     public FamilySymbol Symbol { get; }
+
+    public Structure.StructuralType StructuralType { get; internal set; }
 
     public XYZ HandOrientation { get; }
 

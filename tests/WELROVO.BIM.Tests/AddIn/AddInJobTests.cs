@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using WELROVO.BIM.Core.Api;
 using WELROVO.BIM.Core.Core;
 using WELROVO.BIM.Core.UI.States;
@@ -180,6 +181,7 @@ public class AddInJobTests(ServiceFixture service)
 
         var added = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(e => !before.Contains(e.Id.Value)).ToList();
         Assert.Equal(new[] { "HSS6X6X3/8", "W12X26" }, added.Select(e => e.Symbol.Name).Order());
+        Assert.Equal(StructuralType.Column, added.Single(e => e.Symbol.Name == "HSS6X6X3/8").StructuralType);
         var beamEnd = ((LocationCurve)added.Single(e => e.Symbol.Name == "W12X26").Location).Curve.GetEndPoint(1);
         Assert.Equal(20, beamEnd.X, 6);
         Assert.Equal(12, beamEnd.Z, 6);

@@ -73,5 +73,100 @@ public class ConnectionHandlerTests
         Assert.Empty(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_StructConnections).WhereElementIsNotElementType());
     }
 
+    [Fact]
+    public async Task A_connection_on_one_member_is_passed_over_when_looking_for_already_connected_pairs()
+    {
+        var doc = new Document();
+        var basePlate = doc.AddConnectionType("Base plate");
+        var column = RevitModel.AddTubeColumn(doc, XYZ.Zero, 10, 0.5);
+        Member(column, ColumnA);
+        Member(RevitModel.AddBeam(doc, new XYZ(0, 0, 10), new XYZ(20, 0, 10)), Beam);
+        using (var transaction = new Transaction(doc, "Base plate"))
+        {
+            transaction.Start();
+            StructuralConnectionHandler.Create(doc, new List<ElementId> { column.Id }, basePlate.Id);
+            transaction.Commit();
+        }
+        _ = new UIApplication(doc);
+
+        Assert.Empty(await new ConnectionHandler().ValidateConnectedMembers(RevitModel.DataSet(Json)));
+    }
+
+    [Fact]
+    public async Task Status_parameters_bind_the_framing_condition_beside_an_earlier_status_binding_and_reapply_marks_unpredicted_ones()
+    {
+        var unpredictedKey = "5f1c2e7a-9b3d-4c8e-a1f0-6d2b7c9e0a14";
+        var json = $$"""
+            {
+              'cx_definitions': {
+                'clip': { 'cx_name': { 'value': 'Clip angle', 'type': 'string' }, 'cx_framing_condition_category': { 'value': 'Shear', 'type': 'string' } }
+              },
+              'cx_attribute_groups': {},
+              'connections': {
+                '{{ClipKey}}': { 'primary_member_guid': '{{ColumnA}}', 'secondary_member_guid': '{{Beam}}', 'cx_definition_id_hash': 'clip', 'cx_status': 'Kept' },
+                '{{unpredictedKey}}': { 'primary_member_guid': '{{ColumnB}}', 'secondary_member_guid': '{{Tube}}', 'cx_status': 'New' }
+              }
+            }
+            """.Replace('\'', '"');
+        var doc = new Document();
+        doc.AddConnectionType("Clip angle");
+        doc.AddConnectionType("Generic Connection");
+        Member(RevitModel.AddTubeColumn(doc, XYZ.Zero, 10, 0.5), ColumnA);
+        Member(RevitModel.AddBeam(doc, new XYZ(0, 0, 10), new XYZ(20, 0, 10)), Beam);
+        Member(RevitModel.AddTubeColumn(doc, new XYZ(40, 0, 0), 10, 0.5), ColumnB);
+        Member(RevitModel.AddBeam(doc, new XYZ(40, 0, 10), new XYZ(50, 0, 10)), Tube);
+        BindStatusParameterOnly(doc);
+        _ = new UIApplication(doc);
+        var handler = new ConnectionHandler();
+
+        await handler.CreateConnections(json);
+        var connections = new FilteredElementCollector(doc).OfClass(typeof(StructuralConnectionHandler))
+            .ToDictionary(c => GuidHelper.UncompressGuid(RevitModel.IfcGuid(c)).ToString());
+        string? FramingCondition(string key) =>
+            connections[key].get_Parameter(SharedParameterHelper.GetParameterGuidByName("ObneTix_FramingCondition"))?.AsString();
+        Assert.Equal("Shear", FramingCondition(ClipKey));
+
+        await handler.CreateConnections(json);
+        Assert.Equal("TBD", FramingCondition(unpredictedKey));
+    }
+
+    [Fact]
+    public void The_frame_map_by_shared_guid_passes_over_blank_and_repeated_values()
+    {
+        var doc = new Document();
+        var guid = SharedParameterHelper.GetParameterGuidByName("Guid");
+        var pile = doc.AddFamilySymbol(BuiltInCategory.OST_StructuralFoundation, "Pile");
+        Element Placed(Element element, string? value)
+        {
+            if (value != null) element.AddParameter(guid, value);
+            return element;
+        }
+
+        var first = Placed(RevitModel.AddBeam(doc, XYZ.Zero, new XYZ(10, 0, 0)), "F1");
+        Placed(RevitModel.AddBeam(doc, XYZ.Zero, new XYZ(0, 10, 0)), "F1");
+        Placed(RevitModel.AddBeam(doc, XYZ.Zero, new XYZ(-10, 0, 0)), "");
+        Placed(RevitModel.AddBeam(doc, XYZ.Zero, new XYZ(0, -10, 0)), null);
+        Placed(doc.AddFamilyInstance(pile, XYZ.Zero, new XYZ(0, 0, -20)), "F1");
+        var second = Placed(doc.AddFamilyInstance(pile, new XYZ(10, 0, 0), new XYZ(10, 0, -20)), "P1");
+
+        Assert.Equal(new Dictionary<string, ElementId?> { ["F1"] = first.Id, ["P1"] = second.Id }, RevitHelper.GetFrameElements(doc));
+    }
+
     private static void Member(Element element, string guid) => RevitModel.SetIfcGuid(element, GuidHelper.CompressGuid(guid));
+
+    /// <summary>A model from before the framing condition parameter: only ObneTix_Status is bound to connections.</summary>
+    private static void BindStatusParameterOnly(Document doc)
+    {
+        var application = doc.Application;
+        application.SharedParametersFilename = Path.Combine(Path.GetTempPath(), $"status-only-{Guid.NewGuid():N}.txt");
+        File.WriteAllText(application.SharedParametersFilename, string.Empty);
+        var status = application.OpenSharedParameterFile()!.Groups.Create("ObneTix").Definitions.Create(
+            new ExternalDefinitionCreationOptions("ObneTix_Status", SpecTypeId.String.Text) { GUID = SharedParameterHelper.GetParameterGuidByName("ObneTix_Status") });
+        var categories = application.Create.NewCategorySet();
+        categories.Insert(Category.GetCategory(doc, BuiltInCategory.OST_StructConnections));
+        using var transaction = new Transaction(doc, "Earlier status binding");
+        transaction.Start();
+        doc.ParameterBindings.Insert(status, application.Create.NewInstanceBinding(categories), GroupTypeId.Structural);
+        transaction.Commit();
+    }
 }

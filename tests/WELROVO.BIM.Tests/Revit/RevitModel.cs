@@ -8,7 +8,7 @@ namespace WELROVO.BIM.Tests.Revit;
 /// <summary>Lays out stand-in Revit models for the tests; lengths in feet, Revit's internal unit.</summary>
 internal static class RevitModel
 {
-    /// <summary>A square tube column standing on the base point, with its section and a box body.</summary>
+    /// <summary>A square tube column placed at its base point, as Revit places a vertical column, with its section and a box body.</summary>
     public static FamilyInstance AddTubeColumn(Document doc, XYZ basePoint, double height, double size)
     {
         var section = new StructuralSectionRectangularHSS { OuterFillet = size / 10 };
@@ -17,7 +17,7 @@ internal static class RevitModel
         symbol.AddParameter(BuiltInParameter.STRUCTURAL_SECTION_COMMON_HEIGHT, size);
         var top = basePoint + new XYZ(0, 0, height);
         var half = new XYZ(size / 2, size / 2, 0);
-        return doc.AddFamilyInstance(symbol, basePoint, top, Solid.CreateBox(basePoint - half, top + half));
+        return doc.AddFamilyInstance(symbol, basePoint, Solid.CreateBox(basePoint - half, top + half));
     }
 
     public static FamilyInstance AddBeam(Document doc, XYZ start, XYZ end) =>
