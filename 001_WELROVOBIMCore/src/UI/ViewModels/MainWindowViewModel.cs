@@ -213,7 +213,6 @@ namespace WELROVO.BIM.Core.UI.ViewModels
             StorageApiService storageApiService, AuthenticatorApiService authenticatorApiService)
         {
             User = new UserModel { FullName = "Loading..." };
-            _ = string.Empty;
 
             // Dev Environment Check
             ApiConfiguration apiConfiguration = new ();
@@ -873,8 +872,7 @@ namespace WELROVO.BIM.Core.UI.ViewModels
 
             try
             {
-                AuthenticationResult result;
-                result = await this._authenticatorApiService.SignInAsync(_loginCts.Token);
+                var result = await this._authenticatorApiService.SignInAsync(_loginCts.Token);
 
                 if (result != null)
                 {
@@ -910,14 +908,13 @@ namespace WELROVO.BIM.Core.UI.ViewModels
         {
             if (authResult is not null)
             {
-                var authenticationResult = authResult;
-                this.UserName = authenticationResult.Account.Username;
+                this.UserName = authResult.Account.Username;
                 this.Message = "Login successful! Welcome: " + this.UserName;
                 // Token is set only after this one-second welcome pause. Until then, SetDataModel
                 // does not reload projects.
                 await Task.Delay(1000);
-                this.Token = authenticationResult.AccessToken;
-                var user = await this._accountApiService.GetCurrentUserAsync(authenticationResult.AccessToken);
+                this.Token = authResult.AccessToken;
+                var user = await this._accountApiService.GetCurrentUserAsync(authResult.AccessToken);
                 if (!user.IsSuccess)
                 {
                     this.Message = "Failed to get user details. Please try again.";
