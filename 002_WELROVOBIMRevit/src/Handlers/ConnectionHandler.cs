@@ -218,7 +218,7 @@ public class ConnectionHandler {
 
             // Proceed with connection creation
             var service = new ConnectionsService(document);
-            var siteWeldedtubeConnectionBuilder = new SiteWeldedTubeConnectionBuilder(document);
+            var siteWeldedTubeConnectionBuilder = new SiteWeldedTubeConnectionBuilder(document);
             service.CurrentConnectionNumber += (number) => {
                 if (!number.HasValue) return;
                 // Divides by the unfiltered count, so with duplicates skipped the percentage stays
@@ -231,12 +231,12 @@ public class ConnectionHandler {
                 ProgressMessage?.Invoke(message);
             };
             var connections = service.CreateSteelConnections(newDataSet, FramingHelper.GetFrameElementsByIfcGuid(document), "temp_output_connections.rvt");
-            var sitewwelededTubeConnections = siteWeldedtubeConnectionBuilder.CreateConnections(newDataSet, FramingHelper.GetFrameElementsByIfcGuid(document));
+            var siteWeldedTubeConnections = siteWeldedTubeConnectionBuilder.CreateConnections(newDataSet, FramingHelper.GetFrameElementsByIfcGuid(document));
 
-            foreach(var sitewwelededTubeConnection in sitewwelededTubeConnections)
+            foreach(var siteWeldedTubeConnection in siteWeldedTubeConnections)
             {
                 // Builder results overwrite service results with the same key.
-                connections[sitewwelededTubeConnection.Key] = sitewwelededTubeConnection.Value;
+                connections[siteWeldedTubeConnection.Key] = siteWeldedTubeConnection.Value;
             }
 
             // Uses the full data set with existing connections so already present ones are also
@@ -253,12 +253,11 @@ public class ConnectionHandler {
             var processing = SteelModelManager.GetInstance().GetModelCallback().IsAnyTaskInProgress(document);
             return connections;
         });
-        var createdConnections = createdStructuralConnections;
 
         Console.WriteLine("Waiting for processing to complete...");
         // Runs as a separate event so delayed steel tasks finish before the modification pass
         // reads the connections.
-        await WaitForProcessing(document, createdConnections);
+        await WaitForProcessing(document, createdStructuralConnections);
         Console.WriteLine("Done waiting");
         var status = await _asyncEventHandler.RaiseAsync((application) =>
         {
@@ -280,7 +279,7 @@ public class ConnectionHandler {
             };
 
             service.ModifySteelConnections(
-                createdConnections,
+                createdStructuralConnections,
                 dataSet,
                 "output_connections.rvt",
                 true,
