@@ -44,11 +44,11 @@ public class ConnectionsService(Document doc)
     public Action<string>? ProgressMessage { get; set; }
 
     /// <summary>
-    /// Updates the parameters of the filler with the provided attributes.
+    /// Updates the parameters of the filer with the provided attributes.
     /// </summary>
-    /// <param name="filer">The filler whose parameters are to be updated.</param>
+    /// <param name="filer">The filer whose parameters are to be updated.</param>
     /// <param name="attributes">A dictionary of parameter names and their corresponding JSON values.</param>
-    private static void UpdateConnectionIFillerParameters(ref Autodesk.AdvanceSteel.ConstructionTypes.IFiler filer, Dictionary<string, JsonValue> attributes)
+    private static void UpdateConnectionIFilerParameters(ref Autodesk.AdvanceSteel.ConstructionTypes.IFiler filer, Dictionary<string, JsonValue> attributes)
     {
         foreach (var (parameterName, jsonValue) in attributes)
         {
@@ -162,9 +162,9 @@ public class ConnectionsService(Document doc)
                 document.ParameterBindings.ReInsert(framingDefinition, instanceBinding, GroupTypeId.Structural);
             }
 
-            var statusElement = (ParameterElement?)SharedParameterElement.Lookup(document, statusGuid);
+            var statusElement = SharedParameterElement.Lookup(document, statusGuid);
             statusElement?.GetDefinition().SetAllowVaryBetweenGroups(document, true);
-            var framingElement = (ParameterElement?)SharedParameterElement.Lookup(document, framingGuid);
+            var framingElement = SharedParameterElement.Lookup(document, framingGuid);
             framingElement?.GetDefinition().SetAllowVaryBetweenGroups(document, true);
 
             transaction.Commit();
@@ -459,8 +459,8 @@ public class ConnectionsService(Document doc)
                 
                 try
                 {
-                    var firstRev = cxPredictionsDataSet.Connections.FirstOrDefault().Key;
-                    if (firstRev != null && firstRev.Length > 45)
+                    var firstConnectionKey = cxPredictionsDataSet.Connections.FirstOrDefault().Key;
+                    if (firstConnectionKey != null && firstConnectionKey.Length > 45)
                     {
                         if (primaryGuid.Length > 22 && secondaryGuid.Length > 22)
                         {
@@ -661,7 +661,6 @@ public class ConnectionsService(Document doc)
 
             var plateMaterialNames = cxPredictionsDataSet.CxAttributeGroups.Values.Select(m => m.AdditionalParameters?.PlateMaterial)
                                                 .Where(name => !string.IsNullOrWhiteSpace(name))
-                                                .Select(name => name)
                                                 .Distinct();
 
             Dictionary<string, ElementId?> materialDictionary = RevitHelper.CreateMaterialDictionary(_revitDocument, [.. plateMaterialNames]);
@@ -676,9 +675,9 @@ public class ConnectionsService(Document doc)
                     {
                         (string primaryMemberId, string secondaryMemberId) = RevitHelper.GetConnectedElements(_revitDocument, structuralConnection);
 
-                        var testing = cxPredictionsDataSet.Connections.Keys.FirstOrDefault();
+                        var firstConnectionKey = cxPredictionsDataSet.Connections.Keys.FirstOrDefault();
 
-                        if (testing != null && testing.Length > 45 && primaryMemberId.Length == 22 && secondaryMemberId.Length == 22)
+                        if (firstConnectionKey != null && firstConnectionKey.Length > 45 && primaryMemberId.Length == 22 && secondaryMemberId.Length == 22)
                         {
                             primaryMemberId = GuidHelper.UncompressGuid( primaryMemberId ).ToString();
                             secondaryMemberId = GuidHelper.UncompressGuid( secondaryMemberId ).ToString();
@@ -734,7 +733,7 @@ public class ConnectionsService(Document doc)
 
                             if (modifyExistingConnections)
                             {
-                                UpdateConnectionIFillerParameters(ref iFiler, attr.ConnectionParameters);
+                                UpdateConnectionIFilerParameters(ref iFiler, attr.ConnectionParameters);
                             }
                             bool flip = false;
                             if (!runLocally)
@@ -898,7 +897,7 @@ public class ConnectionsService(Document doc)
 
     private static void UpdatePlateMaterialParameter(Document revitDocument, StructuralConnectionHandler structuralConnection, ElementId? elementId)
     {
-        IEnumerable<Subelement> subelements = structuralConnection.GetSubelements().Where(sub => (long)sub.Category.BuiltInCategory == (long)BuiltInCategory.OST_StructConnectionPlates);
+        IEnumerable<Subelement> subelements = structuralConnection.GetSubelements().Where(sub => sub.Category.BuiltInCategory == BuiltInCategory.OST_StructConnectionPlates);
 
         string materialName = string.Empty;
         if (elementId is not null)
@@ -945,7 +944,7 @@ public class ConnectionsService(Document doc)
     public static void UpdateWeldTypeParameter(Document revitDocument, StructuralConnectionHandler structuralConnection, string? weldTypeName)
     {
         var weldSubcomponent = structuralConnection.GetSubelements()
-            .Where(sub => (long)sub.Category.BuiltInCategory == (long)BuiltInCategory.OST_StructConnectionWelds);
+            .Where(sub => sub.Category.BuiltInCategory == BuiltInCategory.OST_StructConnectionWelds);
         if (weldTypeName is null)
         {
             int? weldTypeValue = (weldSubcomponent.FirstOrDefault()?.GetParameterValue(new ElementId(BuiltInParameter.STEEL_WELD_TYPE)) as IntegerParameterValue)?.Value;
