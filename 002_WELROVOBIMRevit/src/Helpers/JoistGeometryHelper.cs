@@ -417,12 +417,10 @@ public static class JoistGeometryHelper
             if (off < 1e-12)
                 break;
 
-            for (var pIdx = 0; pIdx < 2; pIdx++)
+            for (var p = 0; p < 2; p++)
             {
-                for (var qIdx = pIdx + 1; qIdx < 3; qIdx++)
+                for (var q = p + 1; q < 3; q++)
                 {
-                    var p = pIdx;
-                    var q = qIdx;
                     var apq = a[p, q];
                     if (Math.Abs(apq) < 1e-12)
                         continue;
