@@ -41,7 +41,7 @@ public class ExportHandler {
                 // Subscribe to FileExported event to mark completion
                 var exporting = true;
                 // Removed again once Export returns, so handlers do not accumulate across exports.
-                EventHandler<Autodesk.Revit.DB.Events.FileExportedEventArgs> onFileExported = (s, arags) => {
+                EventHandler<Autodesk.Revit.DB.Events.FileExportedEventArgs> onFileExported = (s, args) => {
                     exporting = false;
                     ExportProgress?.Invoke(100);
                 };
@@ -95,11 +95,11 @@ public class ExportHandler {
                 ifcExportConfiguration.VisibleElementsOfCurrentView = options.ExportType != IfcExportTypeEnum.EXISTING;
                 ifcExportConfiguration.UseActiveViewGeometry = options.ExportType != IfcExportTypeEnum.EXISTING;
 
-                var IFCExportOptions = new IFCExportOptions();
+                var exportOptions = new IFCExportOptions();
                 IFCCommandOverrideApplication.TheDocument = doc;
 
                 var viewIdToUse = options.ExportType == IfcExportTypeEnum.EXISTING ? ElementId.InvalidElementId : viewId;
-                ifcExportConfiguration.UpdateOptions(doc, IFCExportOptions, viewIdToUse, true);
+                ifcExportConfiguration.UpdateOptions(doc, exportOptions, viewIdToUse, true);
 
                 // Pre-assign IFC GUIDs to structural elements for full roundtrip traceability
                 IfcGuidSynchronizer.PreAssignIfcGuids(doc);
@@ -118,7 +118,7 @@ public class ExportHandler {
                 }, cts.Token);
 
                 try {
-                    result = doc.Export(Path.GetDirectoryName(ifcFilePath), Path.GetFileName(ifcFilePath), IFCExportOptions);
+                    result = doc.Export(Path.GetDirectoryName(ifcFilePath), Path.GetFileName(ifcFilePath), exportOptions);
                 } finally {
                     cts.Cancel();
                     application.Application.FileExported -= onFileExported;
