@@ -15,7 +15,7 @@ public sealed class WeldEdge
 
 /// <summary>
 /// Pure geometry: turns a rectangular column profile + its axis + the cut beam's
-/// orientation into BT_MM's four weld edges (E1..E4 in clockwise order, with E1 being
+/// orientation into BCT_MM's four weld edges (E1..E4 in clockwise order, with E1 being
 /// the edge most directly facing the cut beam). Knows no Revit API.
 /// </summary>
 public static class WeldEdgeMath
