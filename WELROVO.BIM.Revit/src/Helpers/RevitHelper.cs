@@ -63,7 +63,7 @@ public static class RevitHelper
         string safeName = definitionName ?? "Generic Connection";
         // Both splice kinds map to the same target name; any name not listed passes through as
         // given.
-        string connName = safeName switch
+        return safeName switch
         {
             "Base Plate" => "Moment end plate",
             "Beam Splice" => "Splice joint",
@@ -71,7 +71,6 @@ public static class RevitHelper
             "Stiffened End Plate" => "Platform plate",
             _ => safeName
         };
-        return connName;
     }
 
     public static Level? GetNearestLevel(Document revitDocument, double zFeet)
@@ -102,8 +101,7 @@ public static class RevitHelper
         }
 
         using Autodesk.Revit.DB.Line line = Autodesk.Revit.DB.Line.CreateBound(start, end);
-        FamilyInstance familyInstance = doc.Create.NewFamilyInstance(line, symbol, level, type);
-        return familyInstance;
+        return doc.Create.NewFamilyInstance(line, symbol, level, type);
     }
 
     public static StructuralConnectionHandler? CreateSteelConnection(
