@@ -237,8 +237,7 @@ public static class JoistGeometryHelper
                 if (!nearEnd) return false;
                 // Seats count only if their centroid is no more than 0.05 ft below the averaged
                 // top chord centroid Z. Anything lower is treated as part of the web.
-                var aboveChord = f.CentroidZ >= topChordZ - SeatZTolFeet;
-                return aboveChord;
+                return f.CentroidZ >= topChordZ - SeatZTolFeet;
             })
             .OrderByDescending(f => f.HorizontalArea)
             .ToList();
